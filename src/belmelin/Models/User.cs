@@ -1,0 +1,10 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace fenvavo_serve_dotnet.Models
+{
+    public class User
+    {
+        [Key]
+        public string Uid { get; set; }
+    }
+}
