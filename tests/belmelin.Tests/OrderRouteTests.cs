@@ -84,7 +84,7 @@ namespace belmelin.Tests
         }
 
         [Fact]
-        public async Task GetOrdersFilteredNarrowsByStatusAndImportanceAboveOrder2492()
+        public async Task GetOrdersFilteredNarrowsByStatusAndImportanceAboveOrder2492NewestFirst()
         {
             await Create(3001, important: true, uid: "u1");
             await Create(3002);
@@ -92,7 +92,7 @@ namespace belmelin.Tests
             await Json(http.PutAsJsonAsync("Order/UpdateOrderStatus", new { orderId = 3002, status = "Poslato" }));
 
             Task<JsonElement> Filtered(object filters) => Json(http.PostAsJsonAsync("Order/GetOrdersFiltered/0/999", filters));
-            Assert.Equal(new[] { 3001, 3002 }, Ids(await Filtered(new { })));
+            Assert.Equal(new[] { 3002, 3001 }, Ids(await Filtered(new { })));
             Assert.Equal(new[] { 3002 }, Ids(await Filtered(new { statuses = new[] { "Poslato" } })));
             var important = await Filtered(new { important = true });
             Assert.Equal(new[] { 3001 }, Ids(important));
@@ -150,6 +150,11 @@ namespace belmelin.Tests
             Assert.True(At(order, "important").GetBoolean());
             Assert.Equal(JsonValueKind.Null, At(order, "status").ValueKind);
             Assert.Equal(1, At(order, "orderedProducts").GetArrayLength());
+
+            // A replacement that cannot be stored, here for a user with no row, leaves the order as it was.
+            var failed = await http.PutAsJsonAsync($"Order/UpdateOrder/{id}", new { uid = "nobody", orderedProducts = new[] { new { productId = 1 } } });
+            Assert.Equal(HttpStatusCode.BadRequest, failed.StatusCode);
+            Assert.True(At(await Order(id), "important").GetBoolean());
         }
 
         [Fact]
@@ -199,13 +204,14 @@ namespace belmelin.Tests
         }
 
         [Fact]
-        public async Task InvalidInputAnswers400()
+        public async Task InvalidInputAnswers400AndAnUnknownOrder404()
         {
             var noProducts = await http.PostAsJsonAsync("Order/CreateOrder", new { orderedProducts = Array.Empty<object>() });
             Assert.Equal("Podaci nisu validni", await noProducts.Content.ReadAsStringAsync());
             foreach (var response in new[] { noProducts, await http.PostAsJsonAsync("Order/setcities", Array.Empty<object>()),
-                await http.PostAsJsonAsync("Order/setstreets", Array.Empty<object>()), await http.PutAsJsonAsync("Order/UpdateReceipt/999999", "R") })
+                await http.PostAsJsonAsync("Order/setstreets", Array.Empty<object>()) })
                 Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.PutAsJsonAsync("Order/UpdateReceipt/999999", "R")).StatusCode);
         }
     }
 }

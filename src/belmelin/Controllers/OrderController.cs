@@ -16,6 +16,7 @@ public class OrderController : ControllerBase
     }
 
     private static readonly List<StreamWriter> _clients = new();
+    private static readonly SemaphoreSlim _sendLock = new(1, 1);
 
     [HttpGet]
     [Route("GetOrders/{skip}/{take}")]
@@ -47,6 +48,7 @@ public class OrderController : ControllerBase
         try
         {
             var order = await _context.Orders.FirstOrDefaultAsync(o => o.OrderId == orderId);
+            if (order == null) return NotFound();
 
             order.Receipt = receipt;
             await _context.SaveChangesAsync();
@@ -66,6 +68,7 @@ public class OrderController : ControllerBase
         try
         {
             var order = await _context.Orders.FirstOrDefaultAsync(o => o.OrderId == orderId);
+            if (order == null) return NotFound();
 
             order.PxCode = pxCode;
             await _context.SaveChangesAsync();
@@ -102,7 +105,7 @@ public class OrderController : ControllerBase
 
             // Apply sorting and pagination
             var orders = await query
-                .OrderBy(o => o.CreatedDate)
+                .OrderByDescending(o => o.CreatedDate)
                 .Skip(skip)
                 .Take(take)
                 .ToListAsync();
@@ -147,6 +150,7 @@ public class OrderController : ControllerBase
         try
         {
             var orderedProduct = await _context.OrderedProducts.FirstOrDefaultAsync(op => op.OrderedProductId == orderedProductId);
+            if (orderedProduct == null) return NotFound();
 
             orderedProduct.Status = status;
 
@@ -167,6 +171,7 @@ public class OrderController : ControllerBase
         try
         {
             var order = await _context.Orders.FirstOrDefaultAsync(o => o.OrderId == data.OrderId);
+            if (order == null) return NotFound();
 
             order.Status = data.Status;
             order.StatusChangedDate = data.StatusChangedDate.HasValue ? data.StatusChangedDate : order.StatusChangedDate;
@@ -189,7 +194,9 @@ public class OrderController : ControllerBase
         try
         {
             var oldOrder = await _context.Orders.FirstOrDefaultAsync(o => o.OrderId == orderId);
+            if (oldOrder == null) return NotFound();
 
+            await using var transaction = await _context.Database.BeginTransactionAsync();
             _context.Orders.Remove(oldOrder);
             await _context.SaveChangesAsync();
 
@@ -197,6 +204,7 @@ public class OrderController : ControllerBase
 
             await _context.Orders.AddAsync(order);
             await _context.SaveChangesAsync();
+            await transaction.CommitAsync();
 
             return Ok(order);
         }
@@ -215,6 +223,7 @@ public class OrderController : ControllerBase
         {
             var order = await _context.Orders
                                 .FirstOrDefaultAsync(o => o.OrderId == orderId);
+            if (order == null) return NotFound();
 
             _context.Orders.Remove(order);
             await _context.SaveChangesAsync();
@@ -322,7 +331,7 @@ public class OrderController : ControllerBase
         Response.Headers.Add("Connection", "keep-alive");
 
         var writer = new StreamWriter(Response.Body);
-        _clients.Add(writer);
+        lock (_clients) _clients.Add(writer);
 
         try
         {
@@ -330,7 +339,7 @@ public class OrderController : ControllerBase
         }
         finally
         {
-            _clients.Remove(writer);
+            lock (_clients) _clients.Remove(writer);
         }
     }
 
@@ -343,8 +352,12 @@ public class OrderController : ControllerBase
         {
             var message = $"data: {JsonSerializer.Serialize(order)}\n\n";
 
-            foreach (var client in _clients)
+            StreamWriter[] clients;
+            lock (_clients) clients = _clients.ToArray();
+
+            foreach (var client in clients)
             {
+                await _sendLock.WaitAsync();
                 try
                 {
                     await client.WriteAsync(message);
@@ -353,6 +366,10 @@ public class OrderController : ControllerBase
                 catch
                 {
                     // Ignore broken connections
+                }
+                finally
+                {
+                    _sendLock.Release();
                 }
             }
 
